@@ -167,8 +167,9 @@ namespace Jallenor.SC.Hotfix.Tests
         public void ServerCalls_NeedKnownToken()
         {
             LoadSettings(LocalConfig(" ", _baseUrl, PublicKey));
-            Assert.Null(FinderHelper.SendServerVersion(ReadVersion("2")));
-            Assert.Null(FinderHelper.SyncHotfixInstallations(ReadVersion("2")));
+            RootInfo versionInfo = ReadVersion("2");
+            Assert.Null(FinderHelper.SendServerVersion(versionInfo));
+            Assert.Null(FinderHelper.SyncHotfixInstallations(versionInfo));
             Assert.Null(Server.ProductName);
             Assert.Null(Server.InstalledHotfixes);
 
