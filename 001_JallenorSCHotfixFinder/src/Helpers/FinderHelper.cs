@@ -386,8 +386,9 @@ namespace Jallenor.SC.Hotfix.Finder.Helpers
                         // Split on the colon
                         string[] parts = binding.Split(':');
 
-                        // Ensure that we have the correct # of parts
-                        if (parts.Length < 3)
+                        // Ensure that we have the correct # of parts and a host name; a binding
+                        // without a host header gives no URL
+                        if (parts.Length < 3 || string.IsNullOrEmpty(parts[2]))
                         {
                             continue;
                         }
