@@ -7,7 +7,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 port=5155
 site=out/SampleSite
-finder=001_JallenorSCHotfixFinder/bin/Debug/net48
+finder=Jallenor.SC.Hotfix.Finder/bin/Debug/net48
 dotnet build Jallenor.SC.Hotfix.sln -nologo -v q
 rm -rf "$site"
 mkdir -p "$site/bin"
