@@ -18,7 +18,6 @@ using Jallenor.SC.Hotfix.Services.Client.Models.Hotfix;
 using Sitecore.Configuration;
 using Sitecore.Diagnostics;
 using log4net;
-using log4net.Repository;
 using log4net.Repository.Hierarchy;
 using log4net.spi;
 using SitecoreProduct = Jallenor.SC.Hotfix.Services.Client.Models.Hotfix.SitecoreProduct;
@@ -116,9 +115,7 @@ namespace Jallenor.SC.Hotfix.Finder.Helpers
                 {
                     // The hotfix name doubles as the library file name, e.g. name "Foo" is checked
                     // as "Foo.dll" beside this assembly.
-                    string name = item.Hotfix.Name;
-                    string version = item.Version;
-                    if (HotfixDllMatches(name, version))
+                    if (HotfixDllMatches(item.Hotfix.Name, item.Version))
                     {
                         result.Add(item);
                     }
@@ -176,7 +173,6 @@ namespace Jallenor.SC.Hotfix.Finder.Helpers
             try
             {
                 ServerClient serverClient = new ServerClient(baseUrl, apiKey);
-                string title = versionInfo.Information.Title;
                 // Major and minor are required and must fit 0-255; a parse failure lands in the
                 // general catch.
                 byte major = byte.Parse(version.Major);
@@ -185,7 +181,7 @@ namespace Jallenor.SC.Hotfix.Finder.Helpers
                 byte build = string.IsNullOrWhiteSpace(version.Build) ? (byte)0 : byte.Parse(version.Build);
                 int? revision = string.IsNullOrWhiteSpace(version.Revision) ? (int?)null : int.Parse(version.Revision);
                 return serverClient.UpdateServer(
-                        title,
+                        versionInfo.Information.Title,
                         GetUrlBindings(),
                         major,
                         minor,
@@ -272,8 +268,7 @@ namespace Jallenor.SC.Hotfix.Finder.Helpers
             string baseUrl = Settings.GetSetting("Jallenor.SC.Hotfix.Finder.Api.BaseUrl");
 
             Hierarchy currentHierarchy = (Hierarchy)LogManager.GetLoggerRepository();
-            ILoggerRepository defaultRepository = currentHierarchy;
-            ILogger[] loggers = defaultRepository.GetCurrentLoggers();
+            ILogger[] loggers = currentHierarchy.GetCurrentLoggers();
             
             List<SitecoreLogInfo> infos = new List<SitecoreLogInfo>();
             // Root is listed first under the fixed name "Root"; a null root level would throw
